@@ -1,0 +1,49 @@
+namespace Quantum
+{
+    using Core;
+    using Physics3D;
+    using Photon.Deterministic;
+
+    public unsafe class FluidSystem : SystemBase, ISignalOnCollisionDynamicFlammablePointFluidGlobule, ISignalOnCollisionStaticFluidGlobule, ISignalOnNozzleSprayFluid
+    {
+        public override void Update(Frame f)
+        {
+        }
+
+        public void OnCollisionDynamicFlammablePointFluidGlobule(Frame f, FlammablePoint* flammablePoint, FluidGlobule* fluid,
+            DynamicCollisionInfo info)
+        {
+            // reduce or increase the flammable point fire amount
+            if ((fluid->Fields.FluidType == FluidType.Air && flammablePoint->Fields.FireAmount < FP._0_20) ||
+                fluid->Fields.FluidType == FluidType.Water)
+            {
+                // Clamp01 keeps FireAmount in 0..1. For example, 0.15 - 0.3 gives 0, and 0.9 + 0.3
+                // in the branch below gives 1.
+                flammablePoint->Fields.FireAmount = FPMath.Clamp01(flammablePoint->Fields.FireAmount - fluid->Fields.FluidAmount);
+            }
+            else
+            {
+                flammablePoint->Fields.FireAmount = FPMath.Clamp01(flammablePoint->Fields.FireAmount + fluid->Fields.FluidAmount);
+            }
+        }
+        public void OnCollisionStaticFluidGlobule(Frame f, FluidGlobule* fluid,
+                    StaticCollisionInfo info)
+        {
+            f.DestroyFluidGlobule(fluid);
+            f.Events.SpawnGlobuleSplat(info.ContactPoint3D, fluid->Fields.FluidType);
+        }
+
+        public void OnNozzleSprayFluid(Frame f, PumpNozzle* pumpNozzle, FluidType fluidType, FP amount, FP velocity)
+        {
+            var pump = f.CreateFluidGlobule();
+            pump->Transform3D.Position = pumpNozzle->Transform3D.Position;
+            pump->Transform3D.Rotation = FPQuaternion.Identity;
+            pump->DynamicBody3D.InitDynamic(
+                DynamicShape3D.CreateSphere(f.Global->RulesSpec.FluidGlobuleColliderSize * amount), FP._1);
+
+            // The push goes along the nozzle's forward axis, scaled by velocity.
+            pump->DynamicBody3D.AddForce(pumpNozzle->Transform3D.Rotation * FPVector3.Forward * velocity);
+            pump->Prefab.Current = f.Global->RulesSpec.FluidGlobulePrefabName;
+        }
+    }
+}
