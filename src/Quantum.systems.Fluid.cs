@@ -6,6 +6,21 @@ namespace Quantum
 
     public unsafe class FluidSystem : SystemBase, ISignalOnCollisionDynamicFlammablePointFluidGlobule, ISignalOnCollisionStaticFluidGlobule, ISignalOnNozzleSprayFluid
     {
+        /// <summary>
+        /// Every flammable point of the level starts burning, as a kinematic trigger sphere.
+        /// </summary>
+        public override void OnInit(Frame f)
+        {
+            foreach (var position in f.RuntimeConfig.LevelData.FlammablePointPositions)
+            {
+                var point = f.CreateFlammablePoint();
+                point->Transform3D.Position = position;
+                point->DynamicBody3D.InitKinematic(DynamicShape3D.CreateSphere(FP._0_10 * 5), null);
+                point->DynamicBody3D.IsTrigger = true;
+                point->Fields.FireAmount = FP._1;
+            }
+        }
+
         public override void Update(Frame f)
         {
         }
@@ -38,6 +53,8 @@ namespace Quantum
             var pump = f.CreateFluidGlobule();
             pump->Transform3D.Position = pumpNozzle->Transform3D.Position;
             pump->Transform3D.Rotation = FPQuaternion.Identity;
+            pump->Fields.FluidType = fluidType;
+            pump->Fields.FluidAmount = amount;
             pump->DynamicBody3D.InitDynamic(
                 DynamicShape3D.CreateSphere(f.Global->RulesSpec.FluidGlobuleColliderSize * amount), FP._1);
 

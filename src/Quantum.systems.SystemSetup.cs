@@ -17,6 +17,7 @@ using Photon.Deterministic;
                 new Child3DSystem(),
                 new InteractionSystem(),
                 new PlayerSystem(),
+                new FluidSystem(),
                 new AnimatorSystem(),
             };
         }

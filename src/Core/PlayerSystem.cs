@@ -25,7 +25,7 @@ namespace Quantum.Core
             var leftHand = f.CreateBodyPart();
             var rightHand = f.CreateBodyPart();
             
-            var mapAsset = f.Global->Map.Asset.UserAsset.Instance as LevelData;
+            var mapAsset = f.Map.UserAsset.Instance as LevelData;
 
             // Only player 0 gets the first spawn point; every other player shares the second.
             if (player == (PlayerRef)0)
@@ -49,6 +49,23 @@ namespace Quantum.Core
             // Raised after all fields are set, so listeners see the head, hands and owner already
             // linked.
             f.Events.PlayerCreated((EntityRefPlayer)playerEntity->EntityRef);
+        }
+
+        /// <summary>
+        /// Places each player's head and hands from that player's packed input, around the player.
+        /// </summary>
+        public override unsafe void Update(Frame f)
+        {
+            var players = f.GetAllPlayers();
+            while (players.Next())
+            {
+                var player = players.Current;
+                var input = f.GetPlayerInput(player->Fields.Owner);
+                var center = player->Transform3D.Position;
+                SetTransformValues(f, center, player->Fields.Head, input->HeadPos, input->HeadRot);
+                SetTransformValues(f, center, player->Fields.LeftHand, input->LeftHandPos, input->LeftHandRot);
+                SetTransformValues(f, center, player->Fields.RightHand, input->RightHandPos, input->RightHandRot);
+            }
         }
 
         private unsafe void SetTransformValues(Frame f, FPVector3 center, EntityRef entity, uint pos,

@@ -33,14 +33,14 @@ namespace Quantum.Core
                 // (2,0,0) gets its input at (1.5,0.5,0) and its output at (2.5,0.5,0).
                 inputNozzle->Transform3D.Position = pump->Transform3D.Position + new FPVector3(-FP._0_10 * 5, FP._0_10 * 5, 0);
                 inputNozzle->Transform3D.Rotation = FPQuaternion.Identity;
-                inputNozzle->DynamicBody3D.InitDynamic(DynamicShape3D.CreateBox(f.RuntimeConfig.RulesSpec.Instance.NozzleBoxColliderExtents), FP._1);
+                inputNozzle->DynamicBody3D.InitDynamic(DynamicShape3D.CreateBox(f.Global->RulesSpec.NozzleBoxColliderExtents), FP._1);
                 pump->Fields.InputNozzle = inputNozzle->EntityRef;
                 inputNozzle->Prefab.Current = "Nozzle";
 
                 PumpNozzle* outputNozzle = f.CreatePumpNozzle();
                 outputNozzle->Transform3D.Position = pump->Transform3D.Position + new FPVector3(FP._0_10 * 5, FP._0_10 * 5, 0);
                 outputNozzle->Transform3D.Rotation = FPQuaternion.Identity;
-                outputNozzle->DynamicBody3D.InitDynamic(DynamicShape3D.CreateBox(f.RuntimeConfig.RulesSpec.Instance.NozzleBoxColliderExtents), FP._1);
+                outputNozzle->DynamicBody3D.InitDynamic(DynamicShape3D.CreateBox(f.Global->RulesSpec.NozzleBoxColliderExtents), FP._1);
                 pump->Fields.OutputNozzle = outputNozzle->EntityRef;
                 outputNozzle->Prefab.Current = "Nozzle";
             }
