@@ -5,11 +5,10 @@ using System.Globalization;
 namespace Photon.Deterministic
 {
     /// <summary>Fixed point number: a long with 16 fraction bits.</summary>
-    public struct FP : IEquatable<FP>, IComparable<FP>
+    public struct FP
     {
         public long RawValue;
 
-        public static readonly FP _0 = 0;
         public static readonly FP _0_01 = FromRaw(655);
         public static readonly FP _0_10 = FromRaw(6554);
         public static readonly FP _0_20 = FromRaw(13107);
@@ -32,10 +31,8 @@ namespace Photon.Deterministic
         public static bool operator ==(FP a, FP b) => a.RawValue == b.RawValue;
         public static bool operator !=(FP a, FP b) => a.RawValue != b.RawValue;
 
-        public bool Equals(FP other) => RawValue == other.RawValue;
-        public override bool Equals(object obj) => obj is FP other && Equals(other);
+        public override bool Equals(object obj) => obj is FP other && other.RawValue == RawValue;
         public override int GetHashCode() => RawValue.GetHashCode();
-        public int CompareTo(FP other) => RawValue.CompareTo(other.RawValue);
         public override string ToString() => AsDouble.ToString("0.###", CultureInfo.InvariantCulture);
     }
 
@@ -47,7 +44,7 @@ namespace Photon.Deterministic
         public static FP Clamp01(FP a) => a < 0 ? 0 : a > 1 ? 1 : a;
     }
 
-    public struct FPVector3 : IEquatable<FPVector3>
+    public struct FPVector3
     {
         public FP X, Y, Z;
 
@@ -61,10 +58,13 @@ namespace Photon.Deterministic
         public static FPVector3 Up => new FPVector3(0, 1, 0);
         public static FPVector3 Forward => new FPVector3(0, 0, 1);
 
-        public FP SqrMagnitude => X * X + Y * Y + Z * Z;
-        public FP Magnitude => FPMath.Sqrt(SqrMagnitude);
+        public FP Magnitude => FPMath.Sqrt(X * X + Y * Y + Z * Z);
 
-        public static FP DistanceSquared(FPVector3 a, FPVector3 b) => (a - b).SqrMagnitude;
+        public static FP DistanceSquared(FPVector3 a, FPVector3 b)
+        {
+            var d = a - b;
+            return d.X * d.X + d.Y * d.Y + d.Z * d.Z;
+        }
 
         public static FPVector3 MoveTowards(FPVector3 current, FPVector3 target, FP maxDelta)
         {
@@ -76,13 +76,7 @@ namespace Photon.Deterministic
         public static FPVector3 operator +(FPVector3 a, FPVector3 b) => new FPVector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static FPVector3 operator -(FPVector3 a, FPVector3 b) => new FPVector3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static FPVector3 operator *(FPVector3 a, FP b) => new FPVector3(a.X * b, a.Y * b, a.Z * b);
-        public static FPVector3 operator /(FPVector3 a, FP b) => new FPVector3(a.X / b, a.Y / b, a.Z / b);
-        public static bool operator ==(FPVector3 a, FPVector3 b) => a.Equals(b);
-        public static bool operator !=(FPVector3 a, FPVector3 b) => !a.Equals(b);
 
-        public bool Equals(FPVector3 o) => X == o.X && Y == o.Y && Z == o.Z;
-        public override bool Equals(object obj) => obj is FPVector3 other && Equals(other);
-        public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
@@ -136,24 +130,22 @@ namespace Photon.Deterministic
             return Euler(FP.FromDouble(pitch), FP.FromDouble(yaw), 0);
         }
 
+        /// <summary>Turns by at most <paramref name="maxDegrees"/> along the shortest arc (spherical interpolation).</summary>
         public static FPQuaternion RotateTowards(FPQuaternion from, FPQuaternion to, FP maxDegrees)
         {
-            double dot = (from.X * to.X + from.Y * to.Y + from.Z * to.Z + from.W * to.W).AsDouble;
-            var sign = dot < 0 ? -1 : 1;
-            dot = Math.Min(1, Math.Abs(dot));
-            var angle = 2 * Math.Acos(dot) * 180 / Math.PI;
-            if (angle <= maxDegrees.AsDouble)
+            double[] p = { from.X.AsDouble, from.Y.AsDouble, from.Z.AsDouble, from.W.AsDouble };
+            double[] q = { to.X.AsDouble, to.Y.AsDouble, to.Z.AsDouble, to.W.AsDouble };
+            var dot = p[0] * q[0] + p[1] * q[1] + p[2] * q[2] + p[3] * q[3];
+            var theta = Math.Acos(Math.Min(1, Math.Abs(dot)));
+            var t = maxDegrees.AsDouble * Math.PI / 360 / theta;
+            if (t >= 1)
             {
                 return to;
             }
 
-            // Spherical interpolation by the part of the angle that may be covered.
-            var theta = Math.Acos(dot);
-            var t = maxDegrees.AsDouble / angle;
             var a = Math.Sin((1 - t) * theta) / Math.Sin(theta);
-            var b = sign * Math.Sin(t * theta) / Math.Sin(theta);
-            return FromDoubles(a * from.X.AsDouble + b * to.X.AsDouble, a * from.Y.AsDouble + b * to.Y.AsDouble,
-                a * from.Z.AsDouble + b * to.Z.AsDouble, a * from.W.AsDouble + b * to.W.AsDouble);
+            var b = Math.Sign(dot) * Math.Sin(t * theta) / Math.Sin(theta);
+            return FromDoubles(a * p[0] + b * q[0], a * p[1] + b * q[1], a * p[2] + b * q[2], a * p[3] + b * q[3]);
         }
 
         public static FPQuaternion operator *(FPQuaternion a, FPQuaternion b) => new FPQuaternion(
@@ -172,7 +164,5 @@ namespace Photon.Deterministic
 
         static FPVector3 Cross(FPVector3 a, FPVector3 b) =>
             new FPVector3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-
-        public override string ToString() => $"({X}, {Y}, {Z}, {W})";
     }
 }

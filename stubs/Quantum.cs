@@ -162,15 +162,11 @@ namespace Quantum
         public string Name;
     }
 
+    /// <summary>The physics layers; the stand-in's physics lets every layer meet every other.</summary>
     public static class Layers
     {
-        public static Layer[] All;
-        public static int[] Matrix;
-
         public static void Init(Layer[] layers, int[] matrix)
         {
-            All = layers;
-            Matrix = matrix;
         }
     }
 
@@ -202,32 +198,26 @@ namespace Quantum
         public static RuntimeConfig FromByteArray(byte[] data) => JsonConvert.DeserializeObject<RuntimeConfig>(Encoding.UTF8.GetString(data));
     }
 
-    public struct EntityRef : IEquatable<EntityRef>
+    public struct EntityRef
     {
         public int Index;
         public int Version;
 
         public static readonly EntityRef None = default;
 
-        public static bool operator ==(EntityRef a, EntityRef b) => a.Equals(b);
-        public static bool operator !=(EntityRef a, EntityRef b) => !a.Equals(b);
-        public bool Equals(EntityRef other) => Index == other.Index && Version == other.Version;
-        public override bool Equals(object obj) => obj is EntityRef other && Equals(other);
+        public static bool operator ==(EntityRef a, EntityRef b) => a.Index == b.Index && a.Version == b.Version;
+        public static bool operator !=(EntityRef a, EntityRef b) => !(a == b);
+        public override bool Equals(object obj) => obj is EntityRef other && this == other;
         public override int GetHashCode() => HashCode.Combine(Index, Version);
         public override string ToString() => $"Entity {Index}:{Version}";
     }
 
-    public struct PlayerRef : IEquatable<PlayerRef>
+    public struct PlayerRef
     {
         int _index;
 
         public static explicit operator PlayerRef(int index) => new PlayerRef { _index = index };
         public static implicit operator int(PlayerRef player) => player._index;
-        public static bool operator ==(PlayerRef a, PlayerRef b) => a._index == b._index;
-        public static bool operator !=(PlayerRef a, PlayerRef b) => a._index != b._index;
-        public bool Equals(PlayerRef other) => _index == other._index;
-        public override bool Equals(object obj) => obj is PlayerRef other && Equals(other);
-        public override int GetHashCode() => _index;
         public override string ToString() => _index.ToString();
     }
 
@@ -237,7 +227,7 @@ namespace Quantum
         public FPQuaternion Rotation;
     }
 
-    /// <summary>The name of the prefab that shows an entity, kept as a hash of the name.</summary>
+    /// <summary>The name of the prefab that shows an entity, kept in the frame as a hash of the name.</summary>
     public struct Prefab
     {
         static readonly Dictionary<int, string> Names = new Dictionary<int, string>();
@@ -245,19 +235,15 @@ namespace Quantum
 
         public string Current
         {
-            get
-            {
-                lock (Names) return Names.GetValueOrDefault(_id);
-            }
+            get => Names.GetValueOrDefault(_id);
             set
             {
-                var hash = -2128831035;
-                foreach (var c in value ?? "")
+                _id = 0;
+                foreach (var c in value)
                 {
-                    hash = (hash ^ c) * 16777619;
+                    _id = (_id ^ c) * 16777619;
                 }
 
-                _id = value == null ? 0 : hash;
                 lock (Names) Names[_id] = value;
             }
         }
