@@ -6,10 +6,7 @@ using Photon.Deterministic;
 
 namespace Quantum
 {
-    /// <summary>
-    /// Replay data as JSON: assets keep their type names, fixed-point values are plain numbers, and
-    /// members that hold their default value are left out.
-    /// </summary>
+    /// <summary>JSON with the assets' type names, fixed-point values as numbers and defaults left out.</summary>
     public class JsonReplaySerializer : IReplaySerializer
     {
         static readonly JsonSerializer Serializer = JsonSerializer.Create(new JsonSerializerSettings

@@ -1,4 +1,3 @@
-using System;
 using Newtonsoft.Json;
 using Photon.Deterministic;
 
@@ -12,28 +11,17 @@ namespace Quantum
 
     public class RulesSpec : AssetObject
     {
-        public FP MinCarInterval;
-        public FP MaxCarInterval;
-        public FP CarMaxSpeed;
-        public FP CarAcceleration;
-        public FP CarTurnSpeed;
-        public FPVector3 NozzleBoxColliderExtents;
-        public FPVector3 InteractiveButtonTriggerExtents;
-        public string InteractiveButtonPrefabName;
-        public FP ButtonCooldown;
-        public FP GrabDistance;
-        public FP SocketAttachDistance;
-        public FP DetachNozzleForce;
-        public FP FluidGlobuleVelocity;
-        public FP FluidGlobuleColliderSize;
-        public string FluidGlobulePrefabName;
+        public FP MinCarInterval, MaxCarInterval, CarMaxSpeed, CarAcceleration, CarTurnSpeed;
+        public FPVector3 NozzleBoxColliderExtents, InteractiveButtonTriggerExtents;
+        public string InteractiveButtonPrefabName, FluidGlobulePrefabName;
+        public FP ButtonCooldown, GrabDistance, SocketAttachDistance, DetachNozzleForce;
+        public FP FluidGlobuleVelocity, FluidGlobuleColliderSize;
     }
 
     public class PumpSpec : AssetObject
     {
         public string PrefabName;
-        public FP HandleMinHeight;
-        public FP HandleMaxHeight;
+        public FP HandleMinHeight, HandleMaxHeight;
     }
 
     public class SocketSpec : AssetObject
@@ -46,14 +34,10 @@ namespace Quantum
     public class LevelData : AssetObject
     {
         public CarPathNode[] CarPath;
-        public FPVector3 Player1SpawnPoint;
-        public FPVector3 Player1SpawnDirection;
-        public FPVector3 Player2SpawnPoint;
-        public FPVector3 Player2SpawnDirection;
+        public FPVector3 Player1SpawnPoint, Player1SpawnDirection, Player2SpawnPoint, Player2SpawnDirection;
         public SocketSpawnPosition[] SocketSpawnPositions;
         public ButtonSpawnPosition[] ButtonSpawnPositions;
-        public FPVector3[] PumpPositions;
-        public FPVector3[] FlammablePointPositions;
+        public FPVector3[] PumpPositions, FlammablePointPositions;
 
         public struct CarPathNode
         {
@@ -64,8 +48,7 @@ namespace Quantum
 
         public struct SocketSpawnPosition
         {
-            public FPVector3 SpawnPosition;
-            public FPVector3 SpawnDirection;
+            public FPVector3 SpawnPosition, SpawnDirection;
             public AssetRef<SocketSpec> SocketSpec;
         }
 

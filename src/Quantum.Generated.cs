@@ -108,9 +108,9 @@ namespace Quantum
         public EntityRef EntityRef;
         public Transform3D Transform3D;
         public DynamicBody3D DynamicBody3D;
-        public Prefab Prefab;
         public Grabbable Grabbable;
         public Child3D Child3D;
+        public Prefab Prefab;
         public PumpNozzleFields Fields;
 
         public struct PumpNozzleFields
@@ -203,7 +203,16 @@ namespace Quantum
         public FPVector3 LeftVelocity, RightVelocity;
     }
 
-    /// <summary>The shared components of one entity; a pointer is null where the entity lacks the component.</summary>
+    /// <summary>How entities with a body start; grabbable ones go on with Grabbable and Child3D.</summary>
+    struct BodyEntity
+    {
+        public Entity Entity;
+        public DynamicBody3D DynamicBody3D;
+        public Grabbable Grabbable;
+        public Child3D Child3D;
+    }
+
+    /// <summary>An entity's shared components, null where it lacks one.</summary>
     public unsafe struct EntityComponents
     {
         public Entity* Entity;
@@ -219,35 +228,29 @@ namespace Quantum
         }
     }
 
-    /// <summary>Walks the live entities of one type; an entity destroyed during the walk is passed over.</summary>
+    /// <summary>Walks the live entities of one type.</summary>
     public unsafe struct EntityIterator<T> where T : unmanaged
     {
         readonly Frame _frame;
         readonly int _type;
         int _slot;
 
-        public T* Current { get; private set; }
-
         internal EntityIterator(Frame frame, int type)
         {
             _frame = frame;
             _type = type;
             _slot = -1;
-            Current = null;
         }
+
+        public T* Current => (T*)_frame.Slot(_type, _slot);
 
         public bool Next()
         {
-            while (++_slot < Frame.Capacity)
+            while (++_slot < Frame.Capacity && !_frame.IsAlive(_type, _slot))
             {
-                if (_frame.IsAlive(_type, _slot))
-                {
-                    Current = (T*)_frame.Slot(_type, _slot);
-                    return true;
-                }
             }
 
-            return false;
+            return _slot < Frame.Capacity;
         }
     }
 
@@ -261,7 +264,7 @@ namespace Quantum
             sizeof(Socket), sizeof(InteractiveButton), sizeof(FluidGlobule), sizeof(FlammablePoint)
         };
 
-        // One block of unmanaged memory: the globals, the inputs, a live flag per slot, then each entity pool.
+        // One block: the globals, the inputs, a live flag per slot, then the entity pools.
         readonly byte* _state;
         readonly int _stateSize;
         readonly int[] _poolOffsets = new int[Sizes.Length];
@@ -329,7 +332,7 @@ namespace Quantum
         public Entity* GetEntity(EntityRef entityRef)
         {
             int type = entityRef.Index / Capacity, slot = entityRef.Index % Capacity;
-            if (entityRef.Version == 0 || type >= Sizes.Length || !IsAlive(type, slot))
+            if (entityRef.Version == 0 || !IsAlive(type, slot))
             {
                 return null;
             }
@@ -388,33 +391,16 @@ namespace Quantum
 
         public EntityComponents GetComponents(Entity* entity)
         {
-            var components = new EntityComponents { Entity = entity };
-            switch (entity->EntityRef.Index / Capacity)
+            var type = entity->EntityRef.Index / Capacity;
+            var body = (BodyEntity*)entity;
+            var grabbable = type == PumpHandle.TypeId || type == PumpNozzle.TypeId;
+            return new EntityComponents
             {
-                case PumpHandle.TypeId:
-                    var handle = (PumpHandle*)entity;
-                    components.DynamicBody3D = &handle->DynamicBody3D;
-                    components.Grabbable = &handle->Grabbable;
-                    components.Child3D = &handle->Child3D;
-                    break;
-                case PumpNozzle.TypeId:
-                    var nozzle = (PumpNozzle*)entity;
-                    components.DynamicBody3D = &nozzle->DynamicBody3D;
-                    components.Grabbable = &nozzle->Grabbable;
-                    components.Child3D = &nozzle->Child3D;
-                    break;
-                case InteractiveButton.TypeId:
-                    components.DynamicBody3D = &((InteractiveButton*)entity)->DynamicBody3D;
-                    break;
-                case FluidGlobule.TypeId:
-                    components.DynamicBody3D = &((FluidGlobule*)entity)->DynamicBody3D;
-                    break;
-                case FlammablePoint.TypeId:
-                    components.DynamicBody3D = &((FlammablePoint*)entity)->DynamicBody3D;
-                    break;
-            }
-
-            return components;
+                Entity = entity,
+                DynamicBody3D = grabbable || type >= InteractiveButton.TypeId ? &body->DynamicBody3D : null,
+                Grabbable = grabbable ? &body->Grabbable : null,
+                Child3D = grabbable ? &body->Child3D : null
+            };
         }
 
         ComponentIterator GetAll(Func<EntityComponents, bool> has)
@@ -441,11 +427,6 @@ namespace Quantum
         /// <summary>Raises the typed collision signals for two live entities.</summary>
         public void OnCollision(Entity* a, Entity* b, DynamicCollisionInfo info)
         {
-            if (GetEntity(a->EntityRef) == null || GetEntity(b->EntityRef) == null)
-            {
-                return;
-            }
-
             if (b->EntityRef.Index / Capacity == FlammablePoint.TypeId)
             {
                 var swap = a;
@@ -453,7 +434,8 @@ namespace Quantum
                 b = swap;
             }
 
-            if (a->EntityRef.Index / Capacity == FlammablePoint.TypeId && b->EntityRef.Index / Capacity == FluidGlobule.TypeId)
+            if (a->EntityRef.Index / Capacity == FlammablePoint.TypeId && b->EntityRef.Index / Capacity == FluidGlobule.TypeId &&
+                GetEntity(a->EntityRef) != null && GetEntity(b->EntityRef) != null)
             {
                 Signals.Raise<ISignalOnCollisionDynamicFlammablePointFluidGlobule>(s =>
                     s.OnCollisionDynamicFlammablePointFluidGlobule(this, (FlammablePoint*)a, (FluidGlobule*)b, info));

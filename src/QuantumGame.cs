@@ -1,11 +1,9 @@
 using System;
 using Photon.Deterministic;
 using Quantum;
+using Quantum.Commands;
 
-/// <summary>
-/// The game the session runs: builds the frame and the systems at start, then simulates one tick per
-/// call on the players' decoded input and commands.
-/// </summary>
+/// <summary>Builds the frame and its systems, then runs them one tick a call on the decoded input.</summary>
 public class QuantumGame : IDeterministicGame
 {
     public readonly QuantumGameCallbacks Callbacks;
@@ -45,15 +43,13 @@ public class QuantumGame : IDeterministicGame
         }
 
         Callbacks.OnEvents(tick, Frame.Events);
-
-        var checksum = Frame.CalculateChecksum();
-        if (ChecksumFile != null && VerifyChecksums)
+        if (VerifyChecksums)
         {
-            ChecksumFile.VerifyChecksum(this, tick, checksum);
+            ChecksumFile.VerifyChecksum(this, tick, Frame.CalculateChecksum());
         }
-        else if (ChecksumFile != null)
+        else
         {
-            ChecksumFile.RecordChecksum(this, tick, checksum);
+            ChecksumFile?.RecordChecksum(this, tick, Frame.CalculateChecksum());
         }
     }
 
@@ -63,44 +59,30 @@ public class QuantumGame : IDeterministicGame
     static FPVector3 Vector(byte[] data, int offset) =>
         new FPVector3(FP.FromRaw(Int(data, offset)), FP.FromRaw(Int(data, offset + 4)), FP.FromRaw(Int(data, offset + 8)));
 
-    /// <summary>
-    /// Data: six uint32 (head, left hand and right hand, each position then rotation, packed as
-    /// PlayerSystem unpacks them), a byte of buttons (bit 0 left, bit 1 right), then the left and right
-    /// hand velocities as three int32 raw fixed-point values each. All little-endian; missing trailing
-    /// bytes read as zero.
-    /// </summary>
+    /// <summary>Decodes the input as README lays it out; missing trailing bytes read as zero.</summary>
     static unsafe void ReadInput(Input* input, byte[] data)
     {
         var bytes = new byte[49];
         Array.Copy(data ?? bytes, bytes, Math.Min(data?.Length ?? 0, bytes.Length));
-        input->HeadPos = (uint)Int(bytes, 0);
-        input->HeadRot = (uint)Int(bytes, 4);
-        input->LeftHandPos = (uint)Int(bytes, 8);
-        input->LeftHandRot = (uint)Int(bytes, 12);
-        input->RightHandPos = (uint)Int(bytes, 16);
-        input->RightHandRot = (uint)Int(bytes, 20);
+        // HeadPos to RightHandRot: six uint fields in a row.
+        for (int i = 0; i < 6; i++)
+        {
+            (&input->HeadPos)[i] = (uint)Int(bytes, i * 4);
+        }
+
         input->LeftButton.Update((bytes[24] & 1) != 0);
         input->RightButton.Update((bytes[24] & 2) != 0);
         input->LeftVelocity = Vector(bytes, 25);
         input->RightVelocity = Vector(bytes, 37);
     }
 
-    /// <summary>Rpc: a byte 1 (grab) or 2 (throw), a byte LeftHand (1 for the left), and for a throw the velocity as in the input.</summary>
-    static DeterministicCommand ReadCommand(byte[] rpc)
+    /// <summary>Decodes a command as README lays it out.</summary>
+    static DeterministicCommand ReadCommand(byte[] rpc) => rpc?.Length > 1 ? rpc[0] switch
     {
-        if (rpc == null || rpc.Length < 2)
-        {
-            return null;
-        }
-
-        var leftHand = rpc[1] == 1;
-        return rpc[0] switch
-        {
-            1 => new Quantum.Commands.GrabCommand { LeftHand = leftHand },
-            2 => new Quantum.Commands.ThrowCommand { LeftHand = leftHand, Velocity = Vector(rpc, 2) },
-            _ => null
-        };
-    }
+        1 => new GrabCommand { LeftHand = rpc[1] == 1 },
+        2 => new ThrowCommand { LeftHand = rpc[1] == 1, Velocity = Vector(rpc, 2) },
+        _ => null
+    } : null;
 }
 
 namespace Quantum

@@ -4,11 +4,7 @@ using System.Linq;
 
 namespace Quantum
 {
-    /// <summary>
-    /// Plays a replay through <see cref="SessionContainer"/>:
-    /// ReplayFileViewer &lt;database.json&gt; &lt;replay.json&gt; [&lt;checksums.json&gt;].
-    /// An existing checksum file is verified against; one that does not exist is recorded.
-    /// </summary>
+    /// <summary>Plays a replay; an existing checksum file is verified, a new one recorded.</summary>
     public static class ReplayFileViewer
     {
         public static int Main(string[] args)
@@ -55,7 +51,6 @@ namespace Quantum
             {
                 using var stream = File.Create(checksumPath);
                 serializer.SaveTo(game.ChecksumFile, stream);
-                Console.WriteLine($"Checksums written to {checksumPath}");
             }
 
             container.Destroy();

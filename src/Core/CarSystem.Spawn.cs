@@ -2,9 +2,7 @@ namespace Quantum.Core
 {
     public partial class CarSystem
     {
-        /// <summary>
-        /// A new car starts at the first path node, facing along it, unless a car still holds that node.
-        /// </summary>
+        /// <summary>A new car starts on the first path node unless a car still holds it.</summary>
         private static unsafe void MaybeSpawnNextCar(Frame f)
         {
             if (IsPathNodeBlocked(f, 0))

@@ -4,7 +4,7 @@ namespace Quantum.Core
 
     public static unsafe class PumpNozzleExtensions
     {
-        /// <summary>At most what the attached socket holds, of its type; with no socket, the amount of air.</summary>
+        /// <summary>From the attached socket, at most what it holds; with no socket, air.</summary>
         public static (FluidType FluidType, FP Amount) TakeFluid(this EntityRefPumpNozzle nozzle, Frame f, FP amount)
         {
             var socket = f.GetSocket(f.GetPumpNozzle(nozzle)->Fields.AttachedSocket);
@@ -18,10 +18,7 @@ namespace Quantum.Core
             return (socket->Fields.FluidType, taken);
         }
 
-        /// <summary>
-        /// Into the attached socket when the type matches; fluid of another type spills the nozzle out of it;
-        /// with no socket the nozzle sprays.
-        /// </summary>
+        /// <summary>Into the attached socket when the type matches, else it spills; with no socket it sprays.</summary>
         public static void PutFluid(this EntityRefPumpNozzle nozzle, Frame f, FluidType fluidType, FP amount, FP velocity)
         {
             var pumpNozzle = f.GetPumpNozzle(nozzle);

@@ -13,9 +13,7 @@ namespace Quantum.Core
             socket->Fields.FluidAmount = spec.Instance.FluidAmount;
         }
 
-        /// <summary>
-        /// A held nozzle hovers the nearest socket in reach; a nozzle let go while hovering one is attached.
-        /// </summary>
+        /// <summary>A held nozzle hovers the nearest socket in reach; let go, it is attached there.</summary>
         private void UpdateSockets(Frame f)
         {
             var nozzles = f.GetAllPumpNozzles();

@@ -4,10 +4,7 @@ namespace Quantum.Core
 
     public unsafe partial class InteractionSystem
     {
-        /// <summary>
-        /// A hand inside a button's trigger box presses it once its cooldown is over; anywhere else it takes
-        /// the nearest grabbable in reach that nobody holds, first letting a nozzle out of its socket.
-        /// </summary>
+        /// <summary>A hand in a button's box presses it, else it takes the nearest free grabbable in reach.</summary>
         private void HandleGrab(Frame f, Player* player, Commands.GrabCommand command)
         {
             var rules = f.Global->RulesSpec;
