@@ -18,7 +18,7 @@ public unsafe class GameTests
         {
             var player = (Player*)sim.F.GetEntity(created.Player);
             Assert.Equal(player->Fields.Owner * 2, player->Transform3D.Position.X);
-            Assert.True(sim.F.GetBodyPart(player->Fields.Head) != null && sim.F.GetBodyPart(player->Fields.RightHand) != null);
+            Assert.DoesNotContain(new[] { player->Fields.Head, player->Fields.LeftHand, player->Fields.RightHand }, part => sim.F.GetBodyPart(part) == null);
         }
 
         var cars = sim.F.GetAllCars();
