@@ -410,13 +410,14 @@ namespace Quantum
             {
                 for (int slot = 0; slot < Capacity; slot++)
                 {
-                    if (IsAlive(type, slot) && has(GetComponents(Slot(type, slot))))
+                    if (IsAlive(type, slot))
                     {
                         result.Add(GetComponents(Slot(type, slot)));
                     }
                 }
             }
 
+            result.RemoveAll(components => !has(components));
             return result;
         }
 
