@@ -38,7 +38,7 @@ public struct FP
 
 public static class FPMath
 {
-    public static FP Max(FP a, FP b) => a > b ? a : b;
+    public static FP Min(FP a, FP b) => a < b ? a : b;
     public static FP Abs(FP a) => a < 0 ? -a : a;
     public static FP Sqrt(FP a) => FP.FromDouble(Math.Sqrt(Math.Max(0, a.AsDouble)));
     public static FP Clamp01(FP a) => a < 0 ? 0 : a > 1 ? 1 : a;

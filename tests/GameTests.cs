@@ -24,7 +24,7 @@ public unsafe class GameTests
         var cars = sim.F.GetAllCars();
         Assert.True(cars.Next());
         Assert.Equal(1, cars.Current->Fields.PathIndex);
-        Assert.InRange(D(cars.Current->Transform3D.Position.X), -4.8, -4.7);
+        Assert.InRange(D(cars.Current->Transform3D.Position.X), -4.98, -4.97);
         Assert.Equal(FP.FromRaw(46341), cars.Current->Transform3D.Rotation.Y);
     }
 

@@ -63,11 +63,11 @@ namespace Quantum.Core
                 }
 
                 // Move along path
-                car->Fields.Speed = FPMath.Max(rulesSpec.CarMaxSpeed, 
-                    rulesSpec.CarMaxSpeed + rulesSpec.CarAcceleration * f.DeltaTime);
+                car->Fields.Speed = FPMath.Min(rulesSpec.CarMaxSpeed, 
+                    car->Fields.Speed + rulesSpec.CarAcceleration * f.DeltaTime);
 
                 car->Transform3D.Position = FPVector3.MoveTowards(car->Transform3D.Position, carPathNode.Position,
-                    rulesSpec.CarMaxSpeed * f.DeltaTime);
+                    car->Fields.Speed * f.DeltaTime);
 
                 car->Transform3D.Rotation = FPQuaternion.RotateTowards(car->Transform3D.Rotation, carPathNode.Rotation,
                     rulesSpec.CarTurnSpeed * f.DeltaTime);
