@@ -107,20 +107,6 @@ public struct FPQuaternion
     public static FPQuaternion Euler(FP x, FP y, FP z) =>
         AxisAngle(0, 1, 0, y) * AxisAngle(1, 0, 0, x) * AxisAngle(0, 0, 1, z);
 
-    /// <summary>The angles that <see cref="Euler"/> takes back to this rotation, in degrees 0..360.</summary>
-    public FPVector3 EulerAngles
-    {
-        get
-        {
-            double x = X.AsDouble, y = Y.AsDouble, z = Z.AsDouble, w = W.AsDouble;
-            var ax = Math.Asin(Math.Clamp(2 * (w * x - y * z), -1, 1));
-            var ay = Math.Atan2(2 * (w * y + x * z), 1 - 2 * (x * x + y * y));
-            var az = Math.Atan2(2 * (w * z + x * y), 1 - 2 * (x * x + z * z));
-            static FP Degrees(double r) => FP.FromDouble((r * 180 / Math.PI + 360) % 360);
-            return new FPVector3(Degrees(ax), Degrees(ay), Degrees(az));
-        }
-    }
-
     /// <summary>Turns the forward axis onto <paramref name="forward"/>; up is taken as world up.</summary>
     public static FPQuaternion LookRotation(FPVector3 forward, FPVector3 up)
     {

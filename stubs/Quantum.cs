@@ -264,12 +264,12 @@ public struct DynamicBody3D
         Force = default;
     }
 
-    /// <summary>Keeps the velocity and the force that were given before.</summary>
     public void InitDynamic(DynamicShape3D shape, FP mass)
     {
         _shape = shape;
         Mass = mass;
         IsDynamic = true;
+        Force = default;
     }
 
     public void AddForce(FPVector3 force) => Force = Force + force;

@@ -128,7 +128,7 @@ public unsafe class GameTests
             sim.Step(Input(Pos(0, i * 0.1, 1), 0, 1));
         }
 
-        Assert.True(nozzle->DynamicBody3D.IsDynamic && nozzle->DynamicBody3D.Force.Y < 0);
+        Assert.True(nozzle->DynamicBody3D.IsDynamic && D(nozzle->DynamicBody3D.Force.X) > 0.9);
     }
 
     [Fact]

@@ -88,13 +88,13 @@ namespace Quantum.Core
             // The nozzle is unparented so it no longer follows its parent once it is dynamic
             // again.
             pumpNozzle->Child3D.Parent = EntityRef.None;
-            // The push direction is the nozzle's Euler angles, negated and scaled by
-            // DetachNozzleForce.
-            pumpNozzle->DynamicBody3D.AddForce(
-                pumpNozzle->Transform3D.Rotation.EulerAngles *
-                -f.Global->RulesSpec.DetachNozzleForce);
             // The current shape is kept, and the body becomes dynamic with a mass of 1.
             pumpNozzle->DynamicBody3D.InitDynamic(pumpNozzle->DynamicBody3D.GetShape(), FP._1);
+            // The push direction is the nozzle's forward axis, negated and scaled by
+            // DetachNozzleForce.
+            pumpNozzle->DynamicBody3D.AddForce(
+                pumpNozzle->Transform3D.Rotation * FPVector3.Forward *
+                -f.Global->RulesSpec.DetachNozzleForce);
         }
     }
 }
