@@ -34,7 +34,7 @@ namespace Quantum
         class FPConverter : JsonConverter<FP>
         {
             public override void WriteJson(JsonWriter writer, FP value, JsonSerializer serializer) =>
-                writer.WriteValue(value.RawValue / 65536.0);
+                writer.WriteValue(value.AsDouble);
 
             public override FP ReadJson(JsonReader reader, Type objectType, FP existingValue, bool hasExistingValue,
                 JsonSerializer serializer) => FP.FromDouble(Convert.ToDouble(reader.Value));

@@ -13,7 +13,7 @@ namespace Quantum.Core
                 return (FluidType.Air, amount);
             }
 
-            var taken = amount < socket->Fields.FluidAmount ? amount : socket->Fields.FluidAmount;
+            var taken = FPMath.Min(amount, socket->Fields.FluidAmount);
             socket->Fields.FluidAmount -= taken;
             return (socket->Fields.FluidType, taken);
         }
