@@ -50,17 +50,17 @@ namespace Quantum
 
         public void OnNozzleSprayFluid(Frame f, PumpNozzle* pumpNozzle, FluidType fluidType, FP amount, FP velocity)
         {
-            var pump = f.CreateFluidGlobule();
-            pump->Transform3D.Position = pumpNozzle->Transform3D.Position;
-            pump->Transform3D.Rotation = FPQuaternion.Identity;
-            pump->Fields.FluidType = fluidType;
-            pump->Fields.FluidAmount = amount;
-            pump->DynamicBody3D.InitDynamic(
+            var globule = f.CreateFluidGlobule();
+            globule->Transform3D.Position = pumpNozzle->Transform3D.Position;
+            globule->Transform3D.Rotation = FPQuaternion.Identity;
+            globule->Fields.FluidType = fluidType;
+            globule->Fields.FluidAmount = amount;
+            globule->DynamicBody3D.InitDynamic(
                 DynamicShape3D.CreateSphere(f.Global->RulesSpec.FluidGlobuleColliderSize * amount), FP._1);
 
             // The push goes along the nozzle's forward axis, scaled by velocity.
-            pump->DynamicBody3D.AddForce(pumpNozzle->Transform3D.Rotation * FPVector3.Forward * velocity);
-            pump->Prefab.Current = f.Global->RulesSpec.FluidGlobulePrefabName;
+            globule->DynamicBody3D.AddForce(pumpNozzle->Transform3D.Rotation * FPVector3.Forward * velocity);
+            globule->Prefab.Current = f.Global->RulesSpec.FluidGlobulePrefabName;
         }
     }
 }

@@ -10,13 +10,13 @@ namespace Quantum.Core
             LevelData levelData = (LevelData)f.Map.UserAsset.Instance;
             for (int i = 0; i < levelData.ButtonSpawnPositions.Length; i++)
             {
-                var handle = f.CreateInteractiveButton();
-                handle->Transform3D.Position = levelData.ButtonSpawnPositions[i].SpawnPosition;
-                handle->Transform3D.Rotation = levelData.ButtonSpawnPositions[i].SpawnRotation;
-                handle->DynamicBody3D.InitKinematic(DynamicShape3D.CreateBox(f.Global->RulesSpec.InteractiveButtonTriggerExtents), null);
+                var button = f.CreateInteractiveButton();
+                button->Transform3D.Position = levelData.ButtonSpawnPositions[i].SpawnPosition;
+                button->Transform3D.Rotation = levelData.ButtonSpawnPositions[i].SpawnRotation;
+                button->DynamicBody3D.InitKinematic(DynamicShape3D.CreateBox(f.Global->RulesSpec.InteractiveButtonTriggerExtents), null);
                 // As a trigger, the button reports contacts without blocking anything.
-                handle->DynamicBody3D.IsTrigger = true;
-                handle->Prefab.Current = f.Global->RulesSpec.InteractiveButtonPrefabName;
+                button->DynamicBody3D.IsTrigger = true;
+                button->Prefab.Current = f.Global->RulesSpec.InteractiveButtonPrefabName;
 
             }
         }
