@@ -8,13 +8,13 @@ namespace Quantum.Core
         {
             PumpSpec spec = f.RuntimeConfig.PumpSpec.Instance;
             // The map's user asset must be a LevelData, or this cast throws.
-            LevelData spec2 = (LevelData)f.RuntimeConfig.Map.Instance.UserAsset.Instance;
+            LevelData levelData = (LevelData)f.RuntimeConfig.Map.Instance.UserAsset.Instance;
 
-            for (int i = 0; i < spec2.PumpPositions.Length; i++)
+            for (int i = 0; i < levelData.PumpPositions.Length; i++)
             {
                 Pump* pump = f.CreatePump();
                 pump->Transform3D.Rotation = FPQuaternion.Identity;
-                pump->Transform3D.Position = spec2.PumpPositions[i];
+                pump->Transform3D.Position = levelData.PumpPositions[i];
                 pump->Prefab.Current = spec.PrefabName;
 
                 // create the pump handle
@@ -22,7 +22,7 @@ namespace Quantum.Core
                 handle->Transform3D.Rotation = FPQuaternion.Identity;
                 // This start position is temporary. Update moves an unheld handle to the pump's
                 // visual handle position.
-                handle->Transform3D.Position = new FPVector3(0, 1, 0);
+                handle->Transform3D.Position = FPVector3.Up;
                 handle->DynamicBody3D.InitKinematic(DynamicShape3D.CreateSphere(FP._0_10), null);
                 // The pump keeps entity refs only, and Update resolves them every frame.
                 pump->Fields.PumpHandle = handle->EntityRef;
